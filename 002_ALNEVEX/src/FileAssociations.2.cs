@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.Versioning;
+using ALNEVEX.Installation;
+using Microsoft.Win32;
+
+namespace ALNEVEX;
+
+[SupportedOSPlatform("windows")]
+public static class FileAssociations
+{
+    /// <summary>
+    /// Each entry pairs an extension with the ProgId it maps to, the shell description, and an icon
+    /// file in the install's icons folder.
+    /// </summary>
+    private static readonly (string Extension, string ProgId, string Description, string IconFile)[] Types =
+    {
+        (".zip", ProductBranding.ProgIdZip, "DORROVIK-BOX ZIP Archive", "file_zip.ico"),
+        (".7z", ProductBranding.ProgId7z, "DORROVIK-BOX 7-Zip Archive", "file_7z.ico"),
+        (".rar", ProductBranding.ProgIdRar, "DORROVIK-BOX RAR Archive", "file_rar.ico"),
+    };
+
+    public static IReadOnlyList<FileAssociationStatus> GetStatus(string installDirectory)
+    {
+        var iconsDir = Path.Combine(installDirectory, "icons");
+        return [.. Types.Select(t => new FileAssociationStatus(
+            t.Extension,
+            t.ProgId,
+            IsProgIdRegistered(t.ProgId, Path.Combine(iconsDir, t.IconFile)),
+            IsExtensionMappedToProgId(t.Extension, t.ProgId)))];
+    }
+
+    /// <summary>
+    /// True only when every type has both its icon path and its extension mapping in place.
+    /// </summary>
+    public static bool IsFullyRegistered(string installDirectory)
+        => GetStatus(installDirectory).All(s => s.ProgIdRegistered && s.ExtensionMapped);
+
+    public static void Register(string installDirectory)
+    {
+        // Older ProgIds are removed first so that they are gone before the new ones are written.
+        LegacyInstallCleanup.RemoveLegacyFileTypeProgIds();
+
+        var iconsDir = Path.Combine(installDirectory, "icons");
+
+        foreach (var (extension, progId, description, iconFile) in Types)
+        {
+            var iconPath = Path.Combine(iconsDir, iconFile);
+            // A missing icon stops registration at that type, and types already written stay
+            // registered.
+            if (!File.Exists(iconPath))
+                throw new FileNotFoundException($"Icon not found: {iconPath}");
+
+            // Keys go under HKLM, so writing them needs administrator rights; without them an
+            // UnauthorizedAccessException is thrown.
+            var progIdKeyPath = @$"Software\Classes\{progId}";
+            using (var key = Registry.LocalMachine.CreateSubKey(progIdKeyPath))
+            {
+                key.SetValue(null, description);
+                using (var iconKey = key.CreateSubKey(@"DefaultIcon"))
+                    iconKey.SetValue(null, $"{iconPath},0");
+            }
+
+            using var extKey = Registry.LocalMachine.CreateSubKey(@$"Software\Classes\{extension}");
+            // This overwrites whatever handler the extension had before.
+            extKey.SetValue(null, progId);
+        }
+    }
+
+    public static void Unregister()
+    {
+        foreach (var (extension, progId, _, _) in Types)
+        {
+            try
+            {
+                using var key = Registry.LocalMachine.OpenSubKey(@$"Software\Classes\{extension}", writable: true);
+                var assigned = key?.GetValue(null) as string;
+                // The extension key is deleted only when it still points at this ProgId, so a
+                // mapping another program took over is left alone.
+                if (assigned == progId)
+                    Registry.LocalMachine.DeleteSubKeyTree(@$"Software\Classes\{extension}", throwOnMissingSubKey: false);
+
+                Registry.LocalMachine.DeleteSubKeyTree(@$"Software\Classes\{progId}", throwOnMissingSubKey: false);
+            }
+            catch
+            {
+                // Best effort for each type.
+            }
+        }
+
+        LegacyInstallCleanup.RemoveLegacyFileTypeProgIds();
+    }
+
+    private static bool IsProgIdRegistered(string progId, string expectedIconPath)
+    {
+        using var icon = Registry.LocalMachine.OpenSubKey(@$"Software\Classes\{progId}\DefaultIcon");
+        var value = icon?.GetValue(null) as string;
+        if (string.IsNullOrEmpty(value))
+            return false;
+
+        // The value has the form "path,index"; only the path part is compared, with quotes
+        // removed.
+        var path = value.Split(',')[0].Trim('"');
+        // Both sides are made absolute and compared ignoring case, so an icon from a moved install
+        // reads as unregistered.
+        return string.Equals(Path.GetFullPath(path), Path.GetFullPath(expectedIconPath), StringComparison.OrdinalIgnoreCase);
+    }
+
+    private static bool IsExtensionMappedToProgId(string extension, string progId)
+    {
+        using var key = Registry.LocalMachine.OpenSubKey(@$"Software\Classes\{extension}");
+        return string.Equals(key?.GetValue(null) as string, progId, StringComparison.OrdinalIgnoreCase);
+    }
+}
+
+public sealed record FileAssociationStatus(
+    string Extension,
+    string ProgId,
+    bool ProgIdRegistered,
+    bool ExtensionMapped);
