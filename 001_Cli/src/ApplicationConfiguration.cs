@@ -1,6 +1,6 @@
 /// <summary>
 /// Applies the standard Windows Forms process setup: visual styles, TextRenderer-based text drawing
-/// and system-aware high-DPI scaling.
+/// and system-aware high-DPI scaling where the framework has SetHighDpiMode (net48 does not).
 /// </summary>
 internal static class ApplicationConfiguration
 {
@@ -8,7 +8,9 @@ internal static class ApplicationConfiguration
     {
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+#if NETCOREAPP3_0_OR_GREATER
         System.Windows.Forms.Application.SetHighDpiMode(
             System.Windows.Forms.HighDpiMode.SystemAware);
+#endif
     }
 }

@@ -16,7 +16,7 @@ namespace ALNEVEX;
 /// <summary>
 /// アーカイブのエントリ名・パスワードの文字コード設定と、展開先パスの安全確認。
 /// </summary>
-public static class ArchivePathEncoding
+public static partial class ArchivePathEncoding
 {
     /// <summary>
     /// Lets repeated EnsureRegistered calls register the provider only once.
@@ -94,9 +94,6 @@ public static class ArchivePathEncoding
 
         return options;
     }
-
-    private static string DecodeEntryNameWithFallback(byte[] data, int offset, int length, EncodingType encodingType)
-        => EntryNameDecoder.Decode(data, offset, length, encodingType);
 
     public static string NormalizeEntryKey(string key)
     {

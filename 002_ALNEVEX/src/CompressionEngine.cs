@@ -15,7 +15,7 @@ using SharpCompress.Writers;
 
 namespace ALNEVEX;
 
-public static class CompressionEngine
+public static partial class CompressionEngine
 {
     /// <summary>
     /// One mebibyte, used both as the FileStream buffer and as the read buffer in

@@ -20,6 +20,10 @@ public readonly record struct CompressionProgress(
     /// </summary>
     public int Percent => Total > 0 ? (int)Math.Clamp(Completed * 100L / Total, 0, 100) : 0;
 
+    /// <summary>
+    /// Only when neither an item count nor a byte total is known; a byte total alone still gives a
+    /// determinate bar.
+    /// </summary>
     public bool IsIndeterminate => Total <= 0 && BytesTotal <= 0;
 
     public bool HasByteProgress => BytesTotal > 0;

@@ -21,7 +21,7 @@ public static class EntryNameDecoder {
             ? data
             : data.AsSpan(offset, length).ToArray();
 
-        if (encodingType == EncodingType.Utf8)
+        if (encodingType == EncodingType.UTF8)
             return PickBest(DecodeStrictUtf8(utf8Data), DecodeLenientUtf8(utf8Data));
 
         // Order matters on ties: PickBest keeps the first of equal scores, so strict UTF-8 beats

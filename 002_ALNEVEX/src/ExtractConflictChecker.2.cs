@@ -7,20 +7,8 @@ using SharpCompress.Readers;
 
 namespace ALNEVEX;
 
-public static class ExtractConflictChecker
+public static partial class ExtractConflictChecker
 {
-    public static IReadOnlyList<string> FindConflicts(string archivePath, string destinationPath)
-    {
-        if (!File.Exists(archivePath))
-            throw new FileNotFoundException("Archive not found.", archivePath);
-
-        // Resolving the destination once gives each output path the same absolute root to be
-        // checked against.
-        var destRoot = Path.GetFullPath(destinationPath);
-        using IArchive archive = OpenArchive(archivePath);
-        return FindConflicts(archive, archivePath, destRoot);
-    }
-
     private static List<string> FindConflicts(IArchive archive, string archivePath, string destRoot)
     {
         // The archive file name without extension, so "photos.zip" gives "photos" as the candidate

@@ -12,7 +12,7 @@ using SharpCompress.Common;
 namespace ALNEVEX;
 
 /// <summary>List existing paths that would be replaced when extracting an archive.</summary>
-public static class ExtractConflictChecker {
+public static partial class ExtractConflictChecker {
     public static IReadOnlyList<string> FindConflicts(
         string archivePath,
         string destinationPath,
@@ -77,7 +77,7 @@ public static class ExtractConflictChecker {
                 archivePath,
                 destRoot,
                 password,
-                preloadedEntryKeys: null
+                cachedEntryKeys: null
             );
             return FindConflictsFromEntryKeys(entryKeys, archivePath, destRoot, plan);
         } catch (System.Exception ex) when (ex is not System.IO.FileNotFoundException) {

@@ -9,7 +9,7 @@ using Microsoft.Win32;
 namespace ALNEVEX;
 
 [SupportedOSPlatform("windows")]
-public static class FileAssociations
+public static partial class FileAssociations
 {
     /// <summary>
     /// Each entry pairs an extension with the ProgId it maps to, the shell description, and an icon
@@ -21,22 +21,6 @@ public static class FileAssociations
         (".7z", ProductBranding.ProgId7z, "DORROVIK-BOX 7-Zip Archive", "file_7z.ico"),
         (".rar", ProductBranding.ProgIdRar, "DORROVIK-BOX RAR Archive", "file_rar.ico"),
     };
-
-    public static IReadOnlyList<FileAssociationStatus> GetStatus(string installDirectory)
-    {
-        var iconsDir = Path.Combine(installDirectory, "icons");
-        return [.. Types.Select(t => new FileAssociationStatus(
-            t.Extension,
-            t.ProgId,
-            IsProgIdRegistered(t.ProgId, Path.Combine(iconsDir, t.IconFile)),
-            IsExtensionMappedToProgId(t.Extension, t.ProgId)))];
-    }
-
-    /// <summary>
-    /// True only when every type has both its icon path and its extension mapping in place.
-    /// </summary>
-    public static bool IsFullyRegistered(string installDirectory)
-        => GetStatus(installDirectory).All(s => s.ProgIdRegistered && s.ExtensionMapped);
 
     public static void Register(string installDirectory)
     {
@@ -92,31 +76,4 @@ public static class FileAssociations
 
         LegacyInstallCleanup.RemoveLegacyFileTypeProgIds();
     }
-
-    private static bool IsProgIdRegistered(string progId, string expectedIconPath)
-    {
-        using var icon = Registry.LocalMachine.OpenSubKey(@$"Software\Classes\{progId}\DefaultIcon");
-        var value = icon?.GetValue(null) as string;
-        if (string.IsNullOrEmpty(value))
-            return false;
-
-        // The value has the form "path,index"; only the path part is compared, with quotes
-        // removed.
-        var path = value.Split(',')[0].Trim('"');
-        // Both sides are made absolute and compared ignoring case, so an icon from a moved install
-        // reads as unregistered.
-        return string.Equals(Path.GetFullPath(path), Path.GetFullPath(expectedIconPath), StringComparison.OrdinalIgnoreCase);
-    }
-
-    private static bool IsExtensionMappedToProgId(string extension, string progId)
-    {
-        using var key = Registry.LocalMachine.OpenSubKey(@$"Software\Classes\{extension}");
-        return string.Equals(key?.GetValue(null) as string, progId, StringComparison.OrdinalIgnoreCase);
-    }
 }
-
-public sealed record FileAssociationStatus(
-    string Extension,
-    string ProgId,
-    bool ProgIdRegistered,
-    bool ExtensionMapped);

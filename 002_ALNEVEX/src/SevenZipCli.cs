@@ -308,8 +308,10 @@ internal static class SevenZipCli
         if (exitCode == 0)
         {
             return stdout
-                .Replace("\r\n", "\n", StringComparison.Ordinal)
-                .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .Replace("\r\n", "\n")
+                .Split('\n')
+                .Select(line => line.Trim())
+                .Where(line => line.Length > 0)
                 .ToList();
         }
 

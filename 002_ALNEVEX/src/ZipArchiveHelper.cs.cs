@@ -15,7 +15,7 @@ using System.Text;
 
 namespace ALNEVEX;
 
-public static class ArchiveEntryPath
+public static partial class ArchiveEntryPath
 {
     public static bool TryGetRedundantRootPrefix(IEnumerable<string> entryKeys, string destinationRoot, string archiveBaseName, out string prefixToStrip)
     {
@@ -87,11 +87,11 @@ public static class ArchiveEntryPath
         var rootSegment = prefixToStrip.TrimEnd('/');
         var destName = Path.GetFileName(destinationPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
         // A root that matches the destination name, e.g. root "docs" extracting into "...\docs",
-        // gives SameNameMerge; a root that matches only the archive base name, e.g. "docs.zip"
-        // extracting into "...\out", gives FixRootName.
+        // gives ViaParentDirectory; a root that matches only the archive base name, e.g.
+        // "docs.zip" extracting into "...\out", gives StripIntoDestination.
         plan = NamesMatch(rootSegment, destName)
-            ? ArchiveExtractPlan.SevenZipSameNameMerge
-            : ArchiveExtractPlan.SevenZipExtractFixRootName;
+            ? ArchiveExtractPlan.SevenZipViaParentDirectory
+            : ArchiveExtractPlan.SharpCompressStripIntoDestination;
         return true;
     }
 
@@ -123,29 +123,6 @@ public static class ArchiveEntryPath
         return destPath;
     }
 
-    private static string StripPrefix(string relativeKey, string prefixToStrip)
-    {
-        var normalizedPrefix = prefixToStrip.Replace('\\', '/').TrimEnd('/');
-        var normalized = relativeKey.Replace('\\', '/').TrimStart('/');
-        // The root entry itself maps to an empty string; with prefix "docs/", the key
-        // "docs/a/b.txt" returns "a/b.txt".
-        if (normalized.Equals(normalizedPrefix, StringComparison.OrdinalIgnoreCase))
-            return string.Empty;
-
-        var prefix = normalizedPrefix + "/";
-        if (normalized.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-            return normalized[prefix.Length..];
-
-        // A key outside the prefix is returned as given, without the slash normalization applied
-        // above.
-        return relativeKey;
-    }
-
-    private static string NormalizeArchiveKey(string key)
-    {
-        return key.Replace('\\', '/').TrimStart('/');
-    }
-
     /// <summary>
     /// Returns the full output path of the one shared top segment, or null when keys are all blank
     /// or disagree; unlike TryGetRedundantRootPrefix, no name match is needed, and a lone top-level
@@ -171,12 +148,6 @@ public static class ArchiveEntryPath
         }
 
         return root is null ? null : ArchivePathEncoding.GetDestinationPath(destinationRoot, root);
-    }
-
-    private static string GetFirstPathSegment(string normalizedKey)
-    {
-        var slash = normalizedKey.IndexOf('/');
-        return slash < 0 ? normalizedKey : normalizedKey[..slash];
     }
 
     /// <summary>

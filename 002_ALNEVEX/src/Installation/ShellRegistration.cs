@@ -69,24 +69,8 @@ public static class ShellRegistration
 	}
 }
 
-public sealed record ShellRegistrationStatus(
-	bool ShellDllPresent,
-	bool CliPresent,
-	bool InprocRegistered,
-	bool InprocPathMatchesInstall,
-	bool ContextHandlerOnFiles,
-	bool ContextHandlerOnDirectories,
-	string ExpectedDllPath,
-	string? RegisteredDllPath)
+public sealed partial record ShellRegistrationStatus
 {
-	public bool IsHealthy =>
-		ShellDllPresent
-		&& CliPresent
-		&& InprocRegistered
-		&& InprocPathMatchesInstall
-		&& ContextHandlerOnFiles
-		&& ContextHandlerOnDirectories;
-
 	public string Summary
 	{
 		get

@@ -109,7 +109,7 @@ public static class ShellRegistrationCommands
 
 /// <summary>Updates existing DORROVIK-BOX shortcuts so Explorer/taskbar pick up the current app icon.</summary>
 [SupportedOSPlatform("windows")]
-public static class ShortcutIconRefresh
+public static partial class ShortcutIconRefresh
 {
 	/// <summary>
 	/// These are the shell's association-changed event and the ID-list flag. With both item

@@ -9,8 +9,9 @@ using System.Text.Json;
 namespace ALNEVEX.Installation;
 
 /// <summary>Per-user preferences stored under the roaming application data folder (no admin required).</summary>
-public sealed class UserSettings
+public sealed partial class UserSettings
 {
+	/// <summary>Windows 起動時に自動起動する。</summary>
 	public bool StartWithWindows { get; set; }
 
 	public static string SettingsFilePath =>

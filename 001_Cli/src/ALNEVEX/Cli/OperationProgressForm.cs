@@ -173,7 +173,7 @@ internal sealed class OperationProgressForm : Form, IProgress<CompressionProgres
     public void SetComplete(string phase)
     {
         // A 1-of-1 report counts as terminal, so neither throttle drops it.
-        Report(new CompressionProgress(phase, 1, 1));
+        Report(new CompressionProgress(phase, 1, 1, string.Empty));
     }
 
     protected override void Dispose(bool disposing)

@@ -1,6 +1,7 @@
 /*
- * Shows a scrollable settings window with a usage note, a single toggle for launching at logon,
- * and a footer with product name, version and install directory. On Load it first runs legacy
+ * Shows a scrollable settings window with a usage note, a toggle for launching at logon, the
+ * default compression format, and a footer with utility buttons, product name, version and
+ * install directory. On Load it first runs legacy
  * cleanup, sizes the content to the available width, registers startup if the saved setting asks
  * for it, and then reads the current state into the controls. The checkbox updates both the
  * startup registration and the saved setting. _suppressStartupHandler keeps programmatic updates
@@ -14,7 +15,7 @@ using ALNEVEX.Installation;
 
 namespace ALNEVEX.Cli;
 
-internal sealed class SettingsForm : Form
+internal sealed partial class SettingsForm : Form
 {
     private static readonly Color MutedText = UiTheme.Muted;
     private static readonly Color StatusText = UiTheme.Text;
@@ -35,12 +36,12 @@ internal sealed class SettingsForm : Form
 
     public SettingsForm()
     {
-        Text = "MSR-BOX 設定";
+        Text = "DORROVIK-BOX 設定";
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false;
         MinimizeBox = false;
         StartPosition = FormStartPosition.CenterScreen;
-        ClientSize = new Size(480, 360);
+        ClientSize = new Size(480, 420);
         Font = BodyFont;
         BackColor = UiTheme.Window;
         ForeColor = UiTheme.Text;
@@ -48,12 +49,24 @@ internal sealed class SettingsForm : Form
 
         _startupCheck = new CheckBox
         {
-            Text = "ログオン時に MSR-BOX を起動する（スタートアップに登録）",
+            Text = "ログオン時に DORROVIK-BOX を起動する（スタートアップに登録）",
             AutoSize = true,
             Font = BodyFont,
             Margin = new Padding(0, 0, 0, 6)
         };
         _startupCheck.CheckedChanged += (_, _) => OnStartupCheckChanged();
+
+        _formatCombo = new ComboBox
+        {
+            DropDownStyle = ComboBoxStyle.DropDownList,
+            Width = 140,
+            Font = BodyFont,
+            Margin = new Padding(0, 0, 0, 8)
+        };
+        // Index order matters only for display. Values are always compared as the strings "zip"
+        // and "7z".
+        _formatCombo.Items.AddRange(new object[] { "zip", "7z" });
+        _formatCombo.SelectedIndexChanged += (_, _) => SaveDefaultFormat();
 
         _footerLabel = new Label
         {
@@ -71,6 +84,17 @@ internal sealed class SettingsForm : Form
             AutoSizeMode = AutoSizeMode.GrowAndShrink,
             Padding = new Padding(18, 8, 18, 14)
         };
+        FlowLayoutPanel buttonRow = new()
+        {
+            AutoSize = true,
+            WrapContents = true,
+            FlowDirection = FlowDirection.LeftToRight,
+            Dock = DockStyle.Top,
+            Margin = new Padding(0, 0, 0, 4)
+        };
+        AddUtilButton(buttonRow, "アイコン表示を更新", (_, _) => ElevatedAction("--refresh-icon-cache"));
+        AddUtilButton(buttonRow, "インストール先を開く", (_, _) => OpenInstallFolder());
+        footer.Controls.Add(buttonRow);
         footer.Controls.Add(_footerLabel);
 
         var scrollHost = new Panel
@@ -99,19 +123,26 @@ internal sealed class SettingsForm : Form
 
         AddBlock(new Label
         {
-            Text = "MSR-BOX",
+            Text = "DORROVIK-BOX",
             Font = TitleFont,
             ForeColor = StatusText,
             AutoSize = true,
             Margin = new Padding(0, 0, 0, 4)
         });
 
-        AddBlock(CreateMutedLabel("圧縮・解凍はエクスプローラーでファイルを右クリックし、\r\n「MSR-BOX: 圧縮」「MSR-BOX: 解凍」から行います。\r\n圧縮は ZIP / 7z の通常・暗号化をサブメニューから選べます。"));
+        AddBlock(CreateMutedLabel("圧縮・解凍はエクスプローラーでファイルを右クリックし、\r\n「DORROVIK-BOX: 圧縮」「DORROVIK-BOX: 解凍」から行います。\r\n圧縮は ZIP / 7z の通常・暗号化をサブメニューから選べます。"));
 
         AddSection("Windows のスタートアップ", panel =>
         {
             panel.Controls.Add(_startupCheck);
             panel.Controls.Add(CreateMutedLabel("オンにするとログオン時に常駐します（設定画面は開きません）。初期状態ではオフです。"));
+        });
+
+        AddSection("既定の圧縮形式", panel =>
+        {
+            panel.Controls.Add(_formatCombo);
+            panel.Controls.Add(CreateMutedLabel(
+                "エクスプローラー右クリックの「設定の形式で圧縮」で使用します。ZIP / 7z の明示指定は従来どおり選べます。"));
         });
 
         // Cleanup and migration run before settings are read, ApplyStartupDefault may then
@@ -202,27 +233,14 @@ internal sealed class SettingsForm : Form
         };
     }
 
-    private void TrySetFormIcon()
-    {
-        var iconPath = Path.Combine(InstallPaths.IconsDirectory, "MSR-BOX.ico");
-        // A missing icon file leaves the default form icon, and a file that fails to load is
-        // ignored the same way.
-        if (!File.Exists(iconPath))
-            return;
-
-        try
-        {
-            Icon = new Icon(iconPath);
-        }
-        catch
-        {
-            // ignore
-        }
-    }
-
     private void RefreshAll()
     {
         var settings = UserSettings.Load();
+        _suppressFormatHandler = true;
+        // Any stored value other than "7z", including null, shows as zip.
+        _formatCombo.SelectedItem = settings.DefaultCompressFormat == "7z" ? "7z" : "zip";
+        _suppressFormatHandler = false;
+
         _suppressStartupHandler = true;
         // Checked when startup is registered or the saved setting asks for it; the flag is set so
         // this assignment neither registers nor saves anything.
@@ -232,7 +250,7 @@ internal sealed class SettingsForm : Form
         var version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
         var install = ShellRegistration.ResolveInstallDirectory();
         _footerLabel.Text =
-            $"{AppBranding.ProductName} {version?.ToString(3) ?? "0.1.0"}\r\n" +
+            $"{ProductBranding.DisplayName} {version?.ToString(3) ?? "0.1.0"}\r\n" +
             $"{install}";
     }
 

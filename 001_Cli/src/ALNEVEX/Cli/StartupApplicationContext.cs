@@ -10,6 +10,9 @@ namespace ALNEVEX.Cli;
 /// </summary>
 internal sealed class StartupApplicationContext : ApplicationContext
 {
+    /// <summary>
+    /// Ends the message loop when the app exits, since no main form is tied to this context.
+    /// </summary>
     public StartupApplicationContext()
     {
         Application.ApplicationExit += (_, _) => ExitThread();
