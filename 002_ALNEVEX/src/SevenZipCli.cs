@@ -176,8 +176,9 @@ internal static class SevenZipCli
     }
 
     // 例: 2025-01-01 12:00:00 ....A         123          456  日本語.txt
+    // Files after the first in a solid 7z block leave the compressed-size column blank.
     private static readonly Regex ListLinePattern = new(
-        @"^\d{4}-\d{2}-\d{2}\s+\d{1,2}:\d{2}:\d{2}\s+[.A-Za-z-]+\s+\d+\s+\d+\s+(.+)$",
+        @"^\d{4}-\d{2}-\d{2}\s+\d{1,2}:\d{2}:\d{2}\s+[.A-Za-z-]+\s+\d+\s+(?:\d+\s+)?(.+)$",
         RegexOptions.Compiled);
 
     /// <summary>
@@ -199,7 +200,7 @@ internal static class SevenZipCli
         if (!match.Success)
             return null;
 
-        // The group takes everything after the two size columns, so names containing spaces stay
+        // The group takes everything after the size columns, so names containing spaces stay
         // whole. Backslashes become forward slashes.
         return match.Groups[1].Value.Trim().Replace('\\', '/');
     }
