@@ -1,11 +1,11 @@
 /*
- * Shows a scrollable settings window with a usage note, a toggle for launching at logon, the
- * default compression format, and a footer with utility buttons, product name, version and
- * install directory. On Load it first runs legacy
+ * Shows a scrollable settings window with a usage note, a toggle for launching at logon,
+ * and a footer with product name, version and install directory. On Load it first runs legacy
  * cleanup, sizes the content to the available width, registers startup if the saved setting asks
  * for it, and then reads the current state into the controls. The checkbox updates both the
  * startup registration and the saved setting. _suppressStartupHandler keeps programmatic updates
- * of the checkbox from triggering that update.
+ * of the checkbox from triggering that update. A second section saves the default compression
+ * format, and the footer's two buttons refresh the icon cache and open the install folder.
  */
 using System;
 using System.Drawing;
