@@ -70,9 +70,9 @@ internal static class Cli
     }
 
     /// <summary>File entries of an archive, as 7-Zip's fixed-width listing gives them.</summary>
-    public static string[] Entries(string archive, string password = "")
+    public static string[] Entries(string archive)
     {
-        return SevenZip(Path.GetDirectoryName(archive)!, "l", "-ba", "-p" + password, archive)
+        return SevenZip(Path.GetDirectoryName(archive)!, "l", "-ba", "-p", archive)
             .Split('\n')
             .Where(line => line.Length > 53 && line[20] != 'D')
             .Select(line => line.Substring(53).Trim())
