@@ -71,13 +71,13 @@ public static partial class ExtractConflictChecker {
                 .Where(e => !string.IsNullOrWhiteSpace(e.Key))
                 .Select(e => e.Key!)
                 .ToList();
-            // No preloaded keys are passed here, unlike the 7za route, which hands over its
-            // listing.
+            // The keys read here are handed over as on the 7za route, so the plan is resolved
+            // without a 7za listing, which cannot open every format read here, such as rar.
             var plan = CompressionEngine.ResolveExtractPlan(
                 archivePath,
                 destRoot,
                 password,
-                cachedEntryKeys: null
+                cachedEntryKeys: entryKeys
             );
             return FindConflictsFromEntryKeys(entryKeys, archivePath, destRoot, plan);
         } catch (System.Exception ex) when (ex is not System.IO.FileNotFoundException) {

@@ -78,4 +78,73 @@ public class ExtractRuleTests
 
         Assert.Equal(new[] { Path.Combine(root, "docs", "a.txt") }, conflicts);
     }
+
+    [Fact]
+    public void RarConflictsFollowTheTopFolderThatExtractionStrips()
+    {
+        var root = Cli.Files(Cli.TempDir(), ("pack/a.txt", "edited"));
+        File.WriteAllBytes(Path.Combine(root, "pack.rar"), Rar4(("pack\\a.txt", "alpha"), ("pack\\sub\\b.txt", "beta")));
+
+        var (code, stdout, _) = Cli.Run("extract", Path.Combine(root, "pack.rar"), "--check-conflicts");
+
+        Assert.Equal(0, code);
+        Assert.Equal(new[] { Path.Combine(root, "pack"), Path.Combine(root, "pack", "a.txt") },
+            stdout.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
+    }
+
+    /// <summary>A RAR 4 archive of stored files with Windows paths, which 7-Zip's console here does not open.</summary>
+    private static byte[] Rar4(params (string Name, string Content)[] files)
+    {
+        var rar = new MemoryStream();
+        rar.Write(new byte[] { 0x52, 0x61, 0x72, 0x21, 0x1A, 0x07, 0x00 }, 0, 7);
+        void Block(byte type, ushort flags, byte[] rest, byte[] data)
+        {
+            var header = new MemoryStream();
+            var w = new BinaryWriter(header);
+            w.Write(type);
+            w.Write(flags);
+            w.Write((ushort)(7 + rest.Length));
+            w.Write(rest);
+            var bytes = header.ToArray();
+            rar.Write(BitConverter.GetBytes((ushort)Crc32(bytes)), 0, 2);
+            rar.Write(bytes, 0, bytes.Length);
+            rar.Write(data, 0, data.Length);
+        }
+
+        Block(0x73, 0, new byte[6], new byte[0]);
+        foreach (var (name, content) in files)
+        {
+            var data = System.Text.Encoding.ASCII.GetBytes(content);
+            var rest = new MemoryStream();
+            var w = new BinaryWriter(rest);
+            // Packed and unpacked sizes, host Windows, CRC, DOS time, version 2.0, method "store".
+            w.Write(data.Length);
+            w.Write(data.Length);
+            w.Write((byte)2);
+            w.Write(Crc32(data));
+            w.Write(0x5A210000);
+            w.Write((byte)20);
+            w.Write((byte)0x30);
+            w.Write((ushort)name.Length);
+            w.Write(0x20);
+            w.Write(System.Text.Encoding.ASCII.GetBytes(name));
+            Block(0x74, 0x8000, rest.ToArray(), data);
+        }
+
+        Block(0x7B, 0x4000, new byte[0], new byte[0]);
+        return rar.ToArray();
+    }
+
+    private static uint Crc32(byte[] bytes)
+    {
+        var crc = uint.MaxValue;
+        foreach (var b in bytes)
+        {
+            crc ^= b;
+            for (var bit = 0; bit < 8; bit++)
+                crc = (crc >> 1) ^ (0xEDB88320u & (0u - (crc & 1)));
+        }
+
+        return ~crc;
+    }
 }
