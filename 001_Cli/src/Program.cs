@@ -341,8 +341,8 @@ internal class Program
         // supplied, any password failure is final.
         var promptOnPasswordError = passwordArg == null;
         // Each pass of the loop is one extraction attempt, and a rejected password prompts again
-        // and moves to the next pass, so the limit message follows three passes that all ended in
-        // a retry.
+        // and moves to the next pass; a rejection on the last pass goes straight to the limit
+        // message, so three passwords are tried and no fourth is asked for.
         const int maxPasswordAttempts = 3;
         // Tri-state: null until the archive has been probed, then kept, so the probe runs at most
         // once.
@@ -423,6 +423,8 @@ internal class Program
                     // Typed password exceptions are handled before the message-based checks below;
                     // each handler prompts again, re-arms the conflict check and drops the cached
                     // list before retrying.
+                    if (attempt + 1 == maxPasswordAttempts)
+                        break;
                     password = PromptArchivePassword(source, wrongPassword: false);
                     if (password == null)
                         return 2;
@@ -432,6 +434,8 @@ internal class Program
                 }
                 catch (ArchiveWrongPasswordException) when (promptOnPasswordError)
                 {
+                    if (attempt + 1 == maxPasswordAttempts)
+                        break;
                     password = PromptArchivePassword(source, wrongPassword: true);
                     if (password == null)
                         return 2;
@@ -444,6 +448,8 @@ internal class Program
                 {
                     // Wrong-password is tested before password-required, so an exception matching
                     // both is treated as a wrong password.
+                    if (attempt + 1 == maxPasswordAttempts)
+                        break;
                     password = PromptArchivePassword(source, wrongPassword: true);
                     if (password == null)
                         return 2;
@@ -454,6 +460,8 @@ internal class Program
                 catch (Exception ex) when (promptOnPasswordError &&
                                            ArchivePassword.IsPasswordRequired(ex))
                 {
+                    if (attempt + 1 == maxPasswordAttempts)
+                        break;
                     password = PromptArchivePassword(source, wrongPassword: false);
                     if (password == null)
                         return 2;
@@ -483,6 +491,8 @@ internal class Program
             }
             catch (ArchivePasswordRequiredException) when (promptOnPasswordError)
             {
+                if (attempt + 1 == maxPasswordAttempts)
+                    break;
                 password = PromptArchivePassword(source, wrongPassword: false);
                 if (password == null)
                     return 2;
@@ -495,6 +505,8 @@ internal class Program
             }
             catch (ArchiveWrongPasswordException) when (promptOnPasswordError)
             {
+                if (attempt + 1 == maxPasswordAttempts)
+                    break;
                 password = PromptArchivePassword(source, wrongPassword: true);
                 if (password == null)
                     return 2;
@@ -507,6 +519,8 @@ internal class Program
                                        (ArchivePassword.IsPasswordRequired(ex) ||
                                         ArchivePassword.IsWrongPassword(ex)))
             {
+                if (attempt + 1 == maxPasswordAttempts)
+                    break;
                 password = PromptArchivePassword(source, ArchivePassword.IsWrongPassword(ex));
                 if (password == null)
                     return 2;
@@ -531,7 +545,7 @@ internal class Program
             }
         }
 
-        // Reached only when every pass ended in a password retry.
+        // Reached only when the last pass ended in a rejected password.
         TryShowExtractError("パスワードの入力回数が上限に達しました。", !showProgress);
         return 1;
     }
