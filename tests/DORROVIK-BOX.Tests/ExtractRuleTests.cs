@@ -137,14 +137,8 @@ public class ExtractRuleTests
 
     private static uint Crc32(byte[] bytes)
     {
-        var crc = uint.MaxValue;
-        foreach (var b in bytes)
-        {
-            crc ^= b;
-            for (var bit = 0; bit < 8; bit++)
-                crc = (crc >> 1) ^ (0xEDB88320u & (0u - (crc & 1)));
-        }
-
-        return ~crc;
+        var crc = new ICSharpCode.SharpZipLib.Checksum.Crc32();
+        crc.Update(bytes);
+        return (uint)crc.Value;
     }
 }
