@@ -228,13 +228,13 @@ internal class Program
 
         try
         {
-            // Any exception the runner rethrows, cancellation included, lands in the catch below
-            // and returns 1.
+            // Any exception the runner rethrows lands in the catch below and returns 1, except
+            // cancellation, which Main turns into 2.
             var password = compressPassword;
             OperationProgressRunner.Run("DORROVIK-BOX: 圧縮", showProgress, (progress, ct) =>
                 CompressionEngine.CompressMany(sources, dest, format, progress, ct, password));
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             TryShowError(ex.Message, !showProgress);
             return 1;
@@ -538,8 +538,9 @@ internal class Program
                 TryShowExtractError(GetExtractErrorMessage(ex), !showProgress);
                 return 1;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
+                // Cancellation is left to Main, which returns 2 for it.
                 TryShowExtractError(GetExtractErrorMessage(ex), !showProgress);
                 return 1;
             }

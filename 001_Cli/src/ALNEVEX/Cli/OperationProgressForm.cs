@@ -256,6 +256,9 @@ internal static class OperationProgressRunner
             int minVisibleMs)
         {
             MainForm = form;
+            // A user close only cancels the token; the dialog stays until the work has ended, so
+            // Run never returns, or disposes the form, while the work still runs.
+            form.FormClosing += (_, e) => e.Cancel = !work.IsCompleted;
             form.Show();
             // Reading Handle creates the window handle now, so InvokeRequired and BeginInvoke work
             // from the continuation even if the work finishes immediately.

@@ -5,6 +5,6 @@ namespace ALNEVEX.Cli;
 /// </summary>
 internal enum ShellProgressAnimation : ushort
 {
-    FileCopy = 160,
-    FileMove = 161
+    FileCopy = 161,
+    FileMove = 160
 }
