@@ -733,16 +733,26 @@ public static partial class CompressionEngine
         var buf = new byte[ExtractCopyBufferSize];
         long written = 0;
         int read;
-        while ((read = inStream.Read(buf, 0, buf.Length)) > 0)
+        try
         {
-            // Cancellation is checked after each read, so a cancelled extraction leaves behind the
-            // part of the file written so far.
-            cancellationToken.ThrowIfCancellationRequested();
-            fileStream.Write(buf, 0, read);
-            written += read;
-            // The callback receives the cumulative bytes for this entry: a 2.5 MiB entry read in
-            // full buffers reports 1 MiB, 2 MiB, then 2.5 MiB.
-            onChunkWritten?.Invoke(written);
+            while ((read = inStream.Read(buf, 0, buf.Length)) > 0)
+            {
+                // Cancellation is checked after each read; a cancelled or failed extraction
+                // deletes the part of the file written so far, so a later run without overwrite
+                // does not skip it as an existing file.
+                cancellationToken.ThrowIfCancellationRequested();
+                fileStream.Write(buf, 0, read);
+                written += read;
+                // The callback receives the cumulative bytes for this entry: a 2.5 MiB entry
+                // read in full buffers reports 1 MiB, 2 MiB, then 2.5 MiB.
+                onChunkWritten?.Invoke(written);
+            }
+        }
+        catch
+        {
+            fileStream.Dispose();
+            File.Delete(destPath);
+            throw;
         }
     }
 }

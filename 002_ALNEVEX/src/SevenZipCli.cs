@@ -265,6 +265,20 @@ internal static class SevenZipCli
         }
     }
 
+    /// <summary>取り消し時に 7-Zip を終了させ、書き込みを続けさせない。</summary>
+    private static void KillProcess(Process process)
+    {
+        try
+        {
+            // A process that has already exited throws here, which is ignored.
+            process.Kill();
+        }
+        catch
+        {
+            // ignore
+        }
+    }
+
     /// <summary>
     /// Runs 7-Zip to completion and returns the exit code with the full stdout and stderr. Both
     /// streams are drained on separate tasks, so neither pipe can fill up and block the process
@@ -285,10 +299,14 @@ internal static class SevenZipCli
 
         var stdoutTask = Task.Run(() => process.StandardOutput.ReadToEnd(), cancellationToken);
         var stderrTask = Task.Run(() => process.StandardError.ReadToEnd(), cancellationToken);
-        // Polling every 200 ms lets a cancelled token end the wait with
+        // Polling every 200 ms lets a cancelled token stop 7-Zip and end the wait with
         // OperationCanceledException.
         while (!process.WaitForExit(200))
+        {
+            if (cancellationToken.IsCancellationRequested)
+                KillProcess(process);
             cancellationToken.ThrowIfCancellationRequested();
+        }
 
         process.WaitForExit();
         return (process.ExitCode, stdoutTask.GetAwaiter().GetResult(), stderrTask.GetAwaiter().GetResult());
@@ -434,9 +452,13 @@ internal static class SevenZipCli
 
         try
         {
-            // Polling every 50 ms makes cancellation throw promptly.
+            // Polling every 50 ms makes cancellation stop 7-Zip and throw promptly.
             while (!process.WaitForExit(50))
+            {
+                if (cancellationToken.IsCancellationRequested)
+                    KillProcess(process);
                 cancellationToken.ThrowIfCancellationRequested();
+            }
 
             // The readers get up to 30 seconds after exit to drain the remaining output before the
             // streams are closed.

@@ -37,6 +37,22 @@ public class ExtractRuleTests
     }
 
     [Fact]
+    public void CancelledExtractionLeavesNoPartOfTheFile()
+    {
+        var root = Cli.TempDir();
+        Directory.CreateDirectory(Path.Combine(root, "docs"));
+        File.WriteAllBytes(Path.Combine(root, "docs", "big.bin"), new byte[8 << 20]);
+        Cli.SevenZip(root, "a", "-tzip", "docs.zip", "docs");
+        var output = Path.Combine(root, "out");
+        using var cancel = new CancellationTokenSource();
+
+        Assert.ThrowsAny<OperationCanceledException>(() => CompressionEngine.Decompress(Path.Combine(root, "docs.zip"),
+            output, new CancelAt(cancel, p => p.BytesCompleted > 0), cancel.Token));
+
+        Assert.False(File.Exists(Path.Combine(output, "big.bin")));
+    }
+
+    [Fact]
     public void RedundantRootNeedsOneSharedFolderWithContent()
     {
         Assert.True(ArchiveEntryPath.TryGetRedundantRootPrefix(new[] { "docs/", "docs/a.txt" }, "/out", "docs", out var prefix));

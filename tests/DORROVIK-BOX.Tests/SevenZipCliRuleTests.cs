@@ -30,4 +30,26 @@ public class SevenZipCliRuleTests
         Assert.Equal(new[] { "12%", " 40%", "Extracting  a.txt", "ERROR: broken", "last" }, lines);
         Assert.Equal("ERROR: broken" + Environment.NewLine + "last" + Environment.NewLine, errors.ToString());
     }
+
+    [Fact]
+    public void CancellingStops7ZipWritingTheArchive()
+    {
+        var source = Path.Combine(Cli.TempDir(), "big");
+        Directory.CreateDirectory(source);
+        var data = new byte[64 << 20];
+        new Random(1).NextBytes(data);
+        File.WriteAllBytes(Path.Combine(source, "r.bin"), data);
+        var archive = source + ".7z";
+        using var cancel = new CancellationTokenSource();
+
+        Assert.ThrowsAny<OperationCanceledException>(() => CompressionEngine.CompressMany(
+            new[] { source }, archive, "7z", new CancelAt(cancel, p => p.Phase == "圧縮"), cancel.Token));
+
+        long Size() => File.Exists(archive) ? new FileInfo(archive).Length : 0;
+        Thread.Sleep(500);
+        var size = Size();
+        Thread.Sleep(1000);
+        Assert.Equal(size, Size());
+        Directory.Delete(Path.GetDirectoryName(source)!, recursive: true);
+    }
 }

@@ -80,3 +80,14 @@ internal static class Cli
             .ToArray();
     }
 }
+
+/// <summary>Cancels at the first report that matches, as closing the progress dialog does.</summary>
+internal sealed class CancelAt(CancellationTokenSource source, Func<CompressionProgress, bool> when)
+    : IProgress<CompressionProgress>
+{
+    public void Report(CompressionProgress value)
+    {
+        if (when(value))
+            source.Cancel();
+    }
+}

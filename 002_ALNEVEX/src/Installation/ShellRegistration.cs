@@ -50,10 +50,12 @@ public static class ShellRegistration
 		string? registeredDll = TryGetRegisteredDllPath();
 
 		// Only the existence of the handler key is checked, not the value stored in it.
-		bool onFiles = Registry.ClassesRoot
-			.OpenSubKey(@"*\shellex\ContextMenuHandlers\" + HandlerName) is not null;
-		bool onFolders = Registry.ClassesRoot
-			.OpenSubKey(@"Directory\shellex\ContextMenuHandlers\" + HandlerName) is not null;
+		using RegistryKey? filesKey = Registry.ClassesRoot
+			.OpenSubKey(@"*\shellex\ContextMenuHandlers\" + HandlerName);
+		using RegistryKey? foldersKey = Registry.ClassesRoot
+			.OpenSubKey(@"Directory\shellex\ContextMenuHandlers\" + HandlerName);
+		bool onFiles = filesKey is not null;
+		bool onFolders = foldersKey is not null;
 
 		// InprocRegistered also requires the registered file to still exist. The path match is a
 		// case-insensitive ordinal comparison, and a null registered path never matches.

@@ -262,8 +262,16 @@ public static partial class ShortcutIconRefresh
 	private static void RemoveLegacyShortcut(string folder)
 	{
 		string legacy = Path.Combine(folder, "ALNEVEX.lnk");
-		if (File.Exists(legacy))
-			File.Delete(legacy);
+		try
+		{
+			if (File.Exists(legacy))
+				File.Delete(legacy);
+		}
+		catch (Exception ex)
+		{
+			// Logged like a failed shortcut, so the caller still goes on to the other folder.
+			Console.Error.WriteLine($"{ProductBranding.LogPrefix} Failed to remove legacy shortcut {legacy}: {ex.Message}");
+		}
 	}
 
 	/// <summary>
