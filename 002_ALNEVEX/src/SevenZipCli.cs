@@ -265,9 +265,12 @@ internal static class SevenZipCli
         }
     }
 
-    /// <summary>取り消し時に 7-Zip を終了させ、書き込みを続けさせない。</summary>
-    private static void KillProcess(Process process)
+    /// <summary>取り消し時に 7-Zip を終了させ、書き込みを続けさせずに OperationCanceledException を投げる。</summary>
+    private static void StopIfCancelled(Process process, CancellationToken cancellationToken)
     {
+        if (!cancellationToken.IsCancellationRequested)
+            return;
+
         try
         {
             // A process that has already exited throws here, which is ignored.
@@ -277,6 +280,8 @@ internal static class SevenZipCli
         {
             // ignore
         }
+
+        cancellationToken.ThrowIfCancellationRequested();
     }
 
     /// <summary>
@@ -302,11 +307,7 @@ internal static class SevenZipCli
         // Polling every 200 ms lets a cancelled token stop 7-Zip and end the wait with
         // OperationCanceledException.
         while (!process.WaitForExit(200))
-        {
-            if (cancellationToken.IsCancellationRequested)
-                KillProcess(process);
-            cancellationToken.ThrowIfCancellationRequested();
-        }
+            StopIfCancelled(process, cancellationToken);
 
         process.WaitForExit();
         return (process.ExitCode, stdoutTask.GetAwaiter().GetResult(), stderrTask.GetAwaiter().GetResult());
@@ -454,11 +455,7 @@ internal static class SevenZipCli
         {
             // Polling every 50 ms makes cancellation stop 7-Zip and throw promptly.
             while (!process.WaitForExit(50))
-            {
-                if (cancellationToken.IsCancellationRequested)
-                    KillProcess(process);
-                cancellationToken.ThrowIfCancellationRequested();
-            }
+                StopIfCancelled(process, cancellationToken);
 
             // The readers get up to 30 seconds after exit to drain the remaining output before the
             // streams are closed.

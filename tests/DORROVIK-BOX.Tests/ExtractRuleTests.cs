@@ -39,9 +39,7 @@ public class ExtractRuleTests
     [Fact]
     public void CancelledExtractionLeavesNoPartOfTheFile()
     {
-        var root = Cli.TempDir();
-        Directory.CreateDirectory(Path.Combine(root, "docs"));
-        File.WriteAllBytes(Path.Combine(root, "docs", "big.bin"), new byte[8 << 20]);
+        var root = Cli.Files(Cli.TempDir(), ("docs/big.bin", new string('a', 8 << 20)));
         Cli.SevenZip(root, "a", "-tzip", "docs.zip", "docs");
         var output = Path.Combine(root, "out");
         using var cancel = new CancellationTokenSource();
