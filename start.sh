@@ -6,7 +6,7 @@
 # relative paths. Without a display, the program runs under xvfb-run.
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
-out=$here/001_Cli/src/bin/Release/net48
+out=$here/src/ALNEVEX.Cli/bin/Release/net48
 [ -f "$out/DORROVIK-BOX.exe" ] || dotnet build "$here/DORROVIK-BOX.slnx" -c Release -nologo -v quiet -clp:"ErrorsOnly;NoSummary" >&2
 export PATH="$out:$PATH"
 case "$(printf '%s' "${1:-}" | tr '[:upper:]' '[:lower:]')" in
