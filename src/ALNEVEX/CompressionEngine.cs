@@ -586,22 +586,22 @@ public static partial class CompressionEngine
         // Works in two passes: the first creates folders and collects the file entries, and the
         // second writes the files, so item and byte totals are known before any data is copied.
         // Entries with blank keys are dropped.
-        var dirEntries = archive.Entries
+        var keyedEntries = archive.Entries
             .Where(e => !string.IsNullOrWhiteSpace(e.Key))
             .ToList();
 
         // The return value is ignored; the later path mapping uses only the stripPrefix from the
         // out parameter.
         ArchiveEntryPath.TryGetRedundantRootPrefix(
-            dirEntries.Select(e => e.Key).ToList(),
+            keyedEntries.Select(e => e.Key).ToList(),
             destinationPath,
             Path.GetFileNameWithoutExtension(sourcePath),
             out var stripPrefix);
 
         var fileEntries = new List<IArchiveEntry>();
-        foreach (var dirEntry in dirEntries)
+        foreach (var keyedEntry in keyedEntries)
         {
-            var key = dirEntry.Key!;
+            var key = keyedEntry.Key!;
             // Entries whose destination cannot be mapped are skipped without error.
             if (!ArchiveEntryPath.TryGetExtractDestinationPath(destinationPath, key, stripPrefix, out var dir))
             {
@@ -610,13 +610,13 @@ public static partial class CompressionEngine
 
             // Entries count as folders when the archive flags them or when the key ends in a
             // separator.
-            if (dirEntry.IsDirectory || IsDirectoryEntryKey(key))
+            if (keyedEntry.IsDirectory || IsDirectoryEntryKey(key))
             {
                 Directory.CreateDirectory(dir);
                 continue;
             }
 
-            fileEntries.Add(dirEntry);
+            fileEntries.Add(keyedEntry);
         }
 
         var totalBytes = fileEntries.Sum(e => e.Size);

@@ -17,18 +17,18 @@ public static class EntryNameDecoder {
     public static string Decode(byte[] data, int offset, int length, EncodingType encodingType) {
         if (length <= 0) return string.Empty;
         // The bytes are copied only when the slice is not the whole array.
-        byte[] utf8Data = length == data.Length && offset == 0
+        byte[] slice = length == data.Length && offset == 0
             ? data
             : data.AsSpan(offset, length).ToArray();
 
         if (encodingType == EncodingType.UTF8)
-            return PickBest(DecodeStrictUtf8(utf8Data), DecodeLenientUtf8(utf8Data));
+            return PickBest(DecodeStrictUtf8(slice), DecodeLenientUtf8(slice));
 
         // Order matters on ties: PickBest keeps the first of equal scores, so strict UTF-8 beats
         // code page 932 when both score the same.
-        string? strict = DecodeStrictUtf8(utf8Data);
-        string? cp932 = DecodeCp932(utf8Data);
-        string? lenient = DecodeLenientUtf8(utf8Data);
+        string? strict = DecodeStrictUtf8(slice);
+        string? cp932 = DecodeCp932(slice);
+        string? lenient = DecodeLenientUtf8(slice);
         return PickBest(strict, cp932, lenient);
     }
 

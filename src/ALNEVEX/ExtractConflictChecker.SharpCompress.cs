@@ -13,12 +13,12 @@ public static partial class ExtractConflictChecker
     {
         // The archive file name without extension, so "photos.zip" gives "photos" as the candidate
         // root folder.
-        var commonPrefix = Path.GetFileNameWithoutExtension(archivePath);
+        var archiveStem = Path.GetFileNameWithoutExtension(archivePath);
         // Directories and entries with blank keys are skipped; only files can be overwritten.
         List<IArchiveEntry> entries = [.. archive.Entries.Where(e => !e.IsDirectory && !string.IsNullOrWhiteSpace(e.Key))];
         // The return value is ignored, so rootPrefix is whatever the out parameter holds when no
         // redundant root is found.
-        ArchiveEntryPath.TryGetRedundantRootPrefix(entries.Select(e => e.Key).ToList(), destRoot, commonPrefix, out var rootPrefix);
+        ArchiveEntryPath.TryGetRedundantRootPrefix(entries.Select(e => e.Key).ToList(), destRoot, archiveStem, out var rootPrefix);
         var conflicts = new List<string>();
 
         foreach (var entry in entries)

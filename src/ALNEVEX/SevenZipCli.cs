@@ -407,7 +407,7 @@ internal static class SevenZipCli
 
         // Handles one line from either stream. A percentage line updates lastPercent, a
         // Compressing or Extracting line adds one item, and anything else is ignored here.
-        void HandleStdoutLine(string? line)
+        void HandleOutputLine(string? line)
         {
             if (string.IsNullOrWhiteSpace(line))
                 return;
@@ -446,10 +446,10 @@ internal static class SevenZipCli
         // lastReportTicks is still 0, so this call is never throttled.
         Report(0, null, null);
 
-        var stdoutTask = Task.Run(() => ReadProcessStream(process.StandardOutput, HandleStdoutLine, null), cancellationToken);
+        var stdoutTask = Task.Run(() => ReadProcessStream(process.StandardOutput, HandleOutputLine, null), cancellationToken);
         // Stderr lines also drive progress. Every other stderr line is collected in stderr for the
         // error message.
-        var stderrTask = Task.Run(() => ReadProcessStream(process.StandardError, HandleStdoutLine, stderr), cancellationToken);
+        var stderrTask = Task.Run(() => ReadProcessStream(process.StandardError, HandleOutputLine, stderr), cancellationToken);
 
         try
         {
