@@ -82,7 +82,7 @@ internal class Program
             WinFormsAppBootstrap.EnsureInitialized();
             // The using declaration holds the named mutex until the startup context's message loop
             // ends; a second --startup launch finds it already owned and exits 0 at once.
-            using var mutex = new Mutex(true, "Global\\DORROVIK-BOX.SingleInstance", out var createdNew);
+            using var mutex = new Mutex(true, ProductBranding.SingleInstanceMutexName, out var createdNew);
             if (!createdNew)
                 return 0;
 
@@ -230,9 +230,8 @@ internal class Program
         {
             // Any exception the runner rethrows lands in the catch below and returns 1, except
             // cancellation, which Main turns into 2.
-            var password = compressPassword;
             OperationProgressRunner.Run("DORROVIK-BOX: 圧縮", showProgress, (progress, ct) =>
-                CompressionEngine.CompressMany(sources, dest, format, progress, ct, password));
+                CompressionEngine.CompressMany(sources, dest, format, progress, ct, compressPassword));
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -343,7 +342,7 @@ internal class Program
         // Each pass of the loop is one extraction attempt, and a rejected password prompts again
         // and moves to the next pass; a rejection on the last pass goes straight to the limit
         // message, so three passwords are tried and no fourth is asked for.
-        const int maxPasswordAttempts = 3;
+        const int maxPasswordAttempts = ArchivePassword.MaxRetryAttempts;
         // Tri-state: null until the archive has been probed, then kept, so the probe runs at most
         // once.
         bool? encrypted = null;

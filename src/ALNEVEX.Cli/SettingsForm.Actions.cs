@@ -38,7 +38,7 @@ internal sealed partial class SettingsForm
 
     private void TrySetFormIcon()
     {
-        string iconFile = Path.Combine(InstallPaths.IconsDirectory, "DORROVIK-BOX.ico");
+        string iconFile = Path.Combine(InstallPaths.IconsDirectory, ProductBranding.AppIconFileName);
         if (!File.Exists(iconFile))
         {
             return;

@@ -592,9 +592,9 @@ internal static class SevenZipCli
         if (!string.IsNullOrEmpty(err))
         {
             if (ArchivePassword.IsWrongPassword(new Exception(err)))
-                throw new ArchiveWrongPasswordException(sourcePath!, null);
+                throw new ArchiveWrongPasswordException(sourcePath);
             if (ArchivePassword.IsPasswordRequired(new Exception(err)))
-                throw new ArchivePasswordRequiredException(sourcePath!, null);
+                throw new ArchivePasswordRequiredException(sourcePath);
         }
 
         throw new InvalidOperationException(string.IsNullOrWhiteSpace(err)

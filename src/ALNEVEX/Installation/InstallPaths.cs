@@ -6,7 +6,7 @@ namespace ALNEVEX.Installation;
 
 public static class InstallPaths
 {
-    public const string CliExeFileName = "DORROVIK-BOX.exe";
+    public const string CliExeFileName = ProductBranding.CliExeFileName;
 
     public static string ExeDirectory => AppContext.BaseDirectory;
 

@@ -14,7 +14,7 @@ namespace ALNEVEX.Installation;
 [SupportedOSPlatform("windows")]
 public static class ShellRegistration
 {
-	public const string HandlerName = "DORROVIK-BOX";
+	public const string HandlerName = ProductBranding.ShellHandlerRegistryName;
 	public const string Clsid = "E7F8A9B0-1C2D-4E5F-A6B7-C8D9E0F11234";
 
 	/// <summary>
@@ -46,7 +46,7 @@ public static class ShellRegistration
 	public static ShellRegistrationStatus GetStatus()
 	{
 		string installDir = ResolveInstallDirectory();
-		string expectedDll = Path.Combine(installDir, "DORROVIK-BOX.Shell.dll");
+		string expectedDll = Path.Combine(installDir, ProductBranding.ShellDllFileName);
 		string? registeredDll = TryGetRegisteredDllPath();
 
 		// Only the existence of the handler key is checked, not the value stored in it.
@@ -61,7 +61,7 @@ public static class ShellRegistration
 		// case-insensitive ordinal comparison, and a null registered path never matches.
 		return new ShellRegistrationStatus(
 			ShellDllPresent: File.Exists(expectedDll),
-			CliPresent: File.Exists(Path.Combine(installDir, "DORROVIK-BOX.exe")),
+			CliPresent: File.Exists(Path.Combine(installDir, ProductBranding.CliExeFileName)),
 			InprocRegistered: !string.IsNullOrEmpty(registeredDll) && File.Exists(registeredDll),
 			InprocPathMatchesInstall: string.Equals(registeredDll, expectedDll, StringComparison.OrdinalIgnoreCase),
 			ContextHandlerOnFiles: onFiles,

@@ -19,7 +19,7 @@ public static class ShellRegistrationCommands
 	public static int RegisterShell()
 	{
 		string dir = ShellRegistration.ResolveInstallDirectory();
-		string dll = Path.Combine(dir, "DORROVIK-BOX.Shell.dll");
+		string dll = Path.Combine(dir, ProductBranding.ShellDllFileName);
 		if (!File.Exists(dll))
 		{
 			Console.Error.WriteLine(ProductBranding.LogPrefix + " Shell DLL not found: " + dll);
@@ -36,7 +36,7 @@ public static class ShellRegistrationCommands
 		// The registered path is preferred so unregistration targets the DLL that is actually
 		// registered, even outside the current install folder.
 		string dll = ShellRegistration.TryGetRegisteredDllPath()
-			?? Path.Combine(ShellRegistration.ResolveInstallDirectory(), "DORROVIK-BOX.Shell.dll");
+			?? Path.Combine(ShellRegistration.ResolveInstallDirectory(), ProductBranding.ShellDllFileName);
 
 		// A missing file returns 1 even if registry entries remain, because regsvr32 needs to load
 		// the DLL to unregister it.

@@ -24,7 +24,7 @@ public static partial class ShortcutIconRefresh
         try
         {
             string path = Path.Combine(folder, "MSR-BOX.lnk");
-            string legacyPath = Path.Combine(folder, "ALNEVEX.lnk");
+            string legacyPath = Path.Combine(folder, ProductBranding.LegacyDesktopShortcutFileName);
 
             // The legacy ALNEVEX.lnk and any existing MSR-BOX.lnk are removed first, so only one
             // shortcut with the new icon remains.

@@ -26,8 +26,8 @@ public static partial class ShortcutIconRefresh
 	public static int RefreshExistingShortcuts()
 	{
 		string dir = ShellRegistration.ResolveInstallDirectory();
-		string exe = Path.Combine(dir, "DORROVIK-BOX.exe");
-		string ico = Path.Combine(dir, "icons", "DORROVIK-BOX.ico");
+		string exe = Path.Combine(dir, ProductBranding.CliExeFileName);
+		string ico = Path.Combine(dir, "icons", ProductBranding.AppIconFileName);
 		if (!File.Exists(exe))
 		{
 			Console.Error.WriteLine(ProductBranding.LogPrefix + " " + exe + " not found.");
@@ -71,8 +71,8 @@ public static partial class ShortcutIconRefresh
 	public static int RefreshDesktopShortcuts()
 	{
 		string dir = ShellRegistration.ResolveInstallDirectory();
-		string exe = Path.Combine(dir, "DORROVIK-BOX.exe");
-		string ico = Path.Combine(dir, "icons", "DORROVIK-BOX.ico");
+		string exe = Path.Combine(dir, ProductBranding.CliExeFileName);
+		string ico = Path.Combine(dir, "icons", ProductBranding.AppIconFileName);
 		if (!File.Exists(exe))
 		{
 			Console.Error.WriteLine(ProductBranding.LogPrefix + " " + exe + " not found.");
@@ -95,7 +95,7 @@ public static partial class ShortcutIconRefresh
 
 			// Remove legacy "ALNEVEX" shortcut; always use "DORROVIK-BOX".
 			RemoveLegacyShortcut(folder);
-			string lnk = Path.Combine(folder, "DORROVIK-BOX.lnk");
+			string lnk = Path.Combine(folder, ProductBranding.DesktopShortcutFileName);
 			// A failure in one folder is logged and skipped, so the other folder is still tried.
 			if (TryCreateShortcut(lnk, exe, dir, iconLocation))
 			{
@@ -128,8 +128,8 @@ public static partial class ShortcutIconRefresh
 
 			foreach (string name in new[]
 			         {
-				         "DORROVIK-BOX.lnk",
-				         "ALNEVEX.lnk"
+				         ProductBranding.DesktopShortcutFileName,
+				         ProductBranding.LegacyDesktopShortcutFileName
 			         })
 			{
 				string path = Path.Combine(folder, name);
@@ -159,7 +159,7 @@ public static partial class ShortcutIconRefresh
 
 	private static void RemoveLegacyShortcut(string folder)
 	{
-		string legacy = Path.Combine(folder, "ALNEVEX.lnk");
+		string legacy = Path.Combine(folder, ProductBranding.LegacyDesktopShortcutFileName);
 		try
 		{
 			if (File.Exists(legacy))
@@ -233,7 +233,7 @@ public static partial class ShortcutIconRefresh
 			"icons");
 		Directory.CreateDirectory(cacheDir);
 
-		string cachedIco = Path.Combine(cacheDir, "DORROVIK-BOX-desktop.ico");
+		string cachedIco = Path.Combine(cacheDir, ProductBranding.DesktopIconCacheFileName);
 		// Overwriting on each refresh keeps the cached copy current. The ",0" suffix selects the
 		// first icon in the file, in IconLocation's "path,index" form.
 		File.Copy(sourceIco, cachedIco, overwrite: true);

@@ -17,14 +17,14 @@ public sealed partial class UserSettings
 	public static string SettingsFilePath =>
 		Path.Combine(
 			Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-			"DORROVIK-BOX",
+			ProductBranding.DataFolderName,
 			"settings.json");
 
 	/// <summary>Prior name kept only so we can migrate an older settings.json.</summary>
 	public static string LegacySettingsFilePath =>
 		Path.Combine(
 			Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-			"ALNEVEX",
+			ProductBranding.LegacyDataFolderName,
 			"settings.json");
 
 	public static UserSettings Load()
